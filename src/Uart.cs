@@ -251,7 +251,7 @@ namespace Melody_DFU
         /// <param name="data">data to be sent</param>
         /// <param name="finish_token">token to wait for response, if no response is neccesary
         /// finish_token = ""</param>
-        /// <returns></returns>
+        /// <returns>false when the port fails or the finish token does not arrive</returns>
         public bool writeToUart(byte[] data, string finish_token)
         {
             byte[] response = new byte[256];
@@ -271,6 +271,7 @@ namespace Melody_DFU
             // _continue is static and ReadFor exits at once when it is false, so it must be set
             // true before each reader thread starts.
             _continue = true;
+            success = false;
 
             // An empty token means no reply is checked. The port just stays open for a fixed 500
             // ms after the write.
@@ -282,14 +283,36 @@ namespace Melody_DFU
                 // the port is closed under it.
                 Thread readThread = new Thread(() => ReadFor(finish_token));
                 readThread.Start();
-                _serialPort.Write(data, 0, data.Length);
+                try
+                {
+                    _serialPort.Write(data, 0, data.Length);
+                }
+                catch (Exception e)
+                {
+                    readThread.Abort();
+                    readThread.Join();
+                    _serialPort.Close();
+                    logMessage = string.Format("{0} Failed to write to COM port with {1}", DateTime.Now, e.ToString());
+                    mLog(false, logMessage);
+                    return false;
+                }
                 readThread.Join(500);
                 readThread.Abort();
                 readThread.Join();
             }
             else
             {
-                _serialPort.Write(data, 0, data.Length);
+                try
+                {
+                    _serialPort.Write(data, 0, data.Length);
+                }
+                catch (Exception e)
+                {
+                    _serialPort.Close();
+                    logMessage = string.Format("{0} Failed to write to COM port with {1}", DateTime.Now, e.ToString());
+                    mLog(false, logMessage);
+                    return false;
+                }
                 Thread.Sleep(500);
             }
 
@@ -302,6 +325,7 @@ namespace Melody_DFU
             {
                 logMessage = string.Format("{0} Failed to clear the buffers on COM port with error: {1}", DateTime.Now, e.ToString());
                 mLog(false, logMessage);
+                _serialPort.Close();
                 return false;
             }
             catch (InvalidOperationException e) 
@@ -310,7 +334,7 @@ namespace Melody_DFU
                 mLog(false, logMessage);
                 return false;
             }
-            return true;
+            return finish_token == "" || success;
         }
 
         /// <summary>
@@ -356,8 +380,14 @@ namespace Melody_DFU
             }
             catch (Exception e) 
             { 
-                _serialPort.DiscardInBuffer();
-                _serialPort.Close();
+                try
+                {
+                    _serialPort.DiscardInBuffer();
+                }
+                finally
+                {
+                    _serialPort.Close();
+                }
                 mLog(false, e.ToString());
                 throw e;
             }
@@ -365,8 +395,14 @@ namespace Melody_DFU
             readThread.Join(500);
             readThread.Abort();
             readThread.Join();
-            _serialPort.DiscardInBuffer();
-            _serialPort.Close();
+            try
+            {
+                _serialPort.DiscardInBuffer();
+            }
+            finally
+            {
+                _serialPort.Close();
+            }
             result = readBuffer;
 
             return success;

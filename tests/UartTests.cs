@@ -95,7 +95,7 @@ namespace Melody_DFU.Tests
         }
 
         [Fact]
-        public void WriteToUartSendsExactlyTheBytes()
+        public async Task WriteToUartSendsExactlyTheBytesAndWaitsForTheToken()
         {
             using (SerialPort module = OpenModule())
             using (Uart uart = NewUart(StubPort))
@@ -103,6 +103,18 @@ namespace Melody_DFU.Tests
                 Assert.True(uart.writeToUart(uart.GetBytes("DFU\r"), ""));
                 Assert.Equal("DFU\r", Encoding.ASCII.GetString(ReadBytes(module, 4)));
                 Assert.Equal(0, module.BytesToRead);
+
+                Task answer = Task.Run(() =>
+                {
+                    module.ReadTo("\r");
+                    module.Write("OK\r");
+                });
+                Assert.True(uart.writeToUart(uart.GetBytes("DFU\r"), "OK"));
+                await answer;
+
+                // The module stays silent: the finish token never arrives.
+                Assert.False(uart.writeToUart(uart.GetBytes("DFU\r"), "OK"));
+                Assert.Equal("DFU\r", module.ReadTo("\r") + "\r");
             }
         }
 
