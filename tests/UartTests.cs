@@ -114,7 +114,7 @@ namespace Melody_DFU.Tests
 
                 // The module stays silent: the finish token never arrives.
                 Assert.False(uart.writeToUart(uart.GetBytes("DFU\r"), "OK"));
-                Assert.Equal("DFU\r", module.ReadTo("\r") + "\r");
+                Assert.Equal("DFU", module.ReadTo("\r"));
             }
         }
 
