@@ -37,13 +37,13 @@ namespace Melody_DFU
         /// <summary>
         /// Called by the library, often from its own thread, for every event it reports.
         /// </summary>
-        private void OnEvent(int e, int op, int bytes_done, int bytess_total, float percent, int result)
+        private void OnEvent(int e, int op, int bytes_done, int bytes_total, float percent, int result)
         {
             NativeMethods.dfu_event dfuEvent = (NativeMethods.dfu_event)e;
             NativeMethods.dfu_operation operation = (NativeMethods.dfu_operation)op;
             NativeMethods.dfu_result dfuResult = (NativeMethods.dfu_result)result;
 
-            string logMessage = string.Format("{0} ===> {1} {2} {3}/{4} bytes {5}% {6}", DateTime.Now, dfuEvent, operation, bytes_done, bytess_total, percent, dfuResult);
+            string logMessage = string.Format("{0} ===> {1} {2} {3}/{4} bytes {5}% {6}", DateTime.Now, dfuEvent, operation, bytes_done, bytes_total, percent, dfuResult);
             mLog(false, logMessage);
 
             switch (dfuEvent)

@@ -19,7 +19,7 @@ namespace Melody_DFU
         /// the instance lives. Otherwise the garbage collector can free it while native code still
         /// calls it.
         /// </summary>
-        public delegate void dfu_callback(int e, int op, int bytes_done, int bytess_total, float percent, int result);
+        public delegate void dfu_callback(int e, int op, int bytes_done, int bytes_total, float percent, int result);
 
         internal enum dfu_event
         {
