@@ -254,8 +254,6 @@ namespace Melody_DFU
         /// <returns>false when the port fails or the finish token does not arrive</returns>
         public bool writeToUart(byte[] data, string finish_token)
         {
-            byte[] response = new byte[256];
-
             string logMessage;
             try
             {   
@@ -346,8 +344,6 @@ namespace Melody_DFU
         /// <returns> bool value saying is the function read back is sucessful </returns>
         public bool readFromUart(byte[] command, string finish_token, out string result)
         {
-            byte[] response = new byte[256];
-
             try
             {
                 _serialPort.Open();
